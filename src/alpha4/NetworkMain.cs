@@ -10,6 +10,8 @@ public class TcpudpChat
 {
     public static string PeerId { get; set; } = "jdoe-peer1";
 
+    public static string BroadcastAddress { get; set; } = Environment.GetEnvironmentVariable("BROADCAST_ADDRESS") ?? "172.31.255.255";
+
     public UdpClient udpServer { get; set; } = new UdpClient();
 
     public UdpClient udpBroadcast { get; set; } = new UdpClient();
@@ -57,7 +59,7 @@ public class TcpudpChat
         {
             // Send the discovery broadcast to our network to test for available endpoints/peers
             udpBroadcast.EnableBroadcast = true;
-            udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876));
+            udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876));
 
             //Thread for the TCP server listening to incoming hello messages (not started)
             Thread serverThread = new Thread(() => StartServer());
@@ -102,7 +104,7 @@ public class TcpudpChat
                         Console.WriteLine("--- Sending data to broadcast ---");
                         Console.WriteLine(discoveryBroadcast + " Line 68");
                         //Send hello
-                        udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876));
+                        udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876));
 
 
                         int numConsumers = 10;
@@ -130,7 +132,7 @@ public class TcpudpChat
 
     private async Task waitForBroadcastResponses()
     {
-        var _remoteIpEndPoint = new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876);
+        var _remoteIpEndPoint = new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876);
 
         var response = udpBroadcast.Receive(ref _remoteIpEndPoint);
 
