@@ -61,8 +61,9 @@ public class TcpudpChat
             udpBroadcast.EnableBroadcast = true;
             udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876));
 
-            //Thread for the TCP server listening to incoming hello messages (not started)
+            //Thread for the TCP server listening to incoming hello messages
             Thread serverThread = new Thread(() => StartServer());
+            serverThread.Start();
 
 
             var stopwatch = new System.Diagnostics.Stopwatch();
@@ -243,16 +244,9 @@ public class TcpudpChat
         {
             var _client = new TcpClient();
 
-            _client.Connect(ip);
+            _client.Connect(ip.Address, 9876);
             using (NetworkStream stream = _client.GetStream())
             {
-                byte[] buffer = new byte[1024];
-                int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
-                
-                var responseData = Encoding.ASCII.GetString(buffer, 0, bytesRead);
-            
-                Console.WriteLine("Received: " + responseData);
-
                 try
                 {
                     await stream.WriteAsync(response, 0, response.Length);
@@ -262,6 +256,13 @@ public class TcpudpChat
                     Console.WriteLine(e);
                     throw;
                 }
+
+                byte[] buffer = new byte[1024];
+                int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
+                
+                var responseData = Encoding.ASCII.GetString(buffer, 0, bytesRead);
+            
+                Console.WriteLine("Received: " + responseData);
             }
         }
         LocalMessages.Parse("{\n" +

@@ -14,9 +14,14 @@ public class NodeFixture : IDisposable
 
     public HttpClient Client { get; }
 
+    public System.Diagnostics.Stopwatch Age { get; } = System.Diagnostics.Stopwatch.StartNew();
+
+    public StringWriter Output { get; } = new();
+
     public NodeFixture()
     {
         Environment.SetEnvironmentVariable("BROADCAST_ADDRESS", "127.0.0.1");
+        Console.SetOut(Output);
         factory = new WebApplicationFactory<Program>();
         Client = factory.CreateClient();
     }
@@ -48,6 +53,69 @@ public class NodeTests(NodeFixture node) : IClassFixture<NodeFixture>
 
         var from = new IPEndPoint(IPAddress.Any, 0);
         Assert.Equal("""{"status":"ok","peer_id":"jdoe-peer1"}""", Encoding.ASCII.GetString(udp.Receive(ref from)));
+    }
+
+    [Fact]
+    public async Task SentMessageIsStoredUnderItsId()
+    {
+        Assert.Equal(HttpStatusCode.OK, (await node.Client.PostAsync("/sendMessage?message=sent%20by%20test", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await node.Client.PostAsync("/sendMessage", null)).StatusCode);
+
+        JProperty? stored = null;
+        for (var i = 0; i < 50 && stored == null; i++, await Task.Delay(100))
+        {
+            var json = JObject.Parse(await node.Client.GetStringAsync("/messages"));
+            stored = ((JObject)json["messages"]!).Properties().FirstOrDefault(p => (string?)p.Value["message"] == "sent by test");
+        }
+
+        Assert.NotNull(stored);
+        Assert.True(long.TryParse(stored.Name, out _));
+        Assert.Equal("jdoe-peer1", (string?)stored.Value["peer_id"]);
+    }
+
+    [Fact]
+    public async Task TcpHelloIsAnsweredWithTheHistory()
+    {
+        LocalMessages.Parse("""{"status":"ok","messages":{"served":{"message":"over tcp","peer_id":"peer3"}}}""");
+
+        using var tcp = new TcpClient();
+        tcp.ReceiveTimeout = 5000;
+        await tcp.ConnectAsync("127.0.0.1", 9876);
+        var stream = tcp.GetStream();
+        var hello = Encoding.ASCII.GetBytes("""{"command":"hello","peer_id":"tester"}""");
+        await stream.WriteAsync(hello);
+
+        var answer = JObject.Parse(await new StreamReader(stream).ReadToEndAsync());
+        Assert.Equal("over tcp", (string?)answer["messages"]?["served"]?["message"]);
+    }
+
+    [Fact]
+    public async Task LateHelloPullsHistoryOverTcp()
+    {
+        await Task.Delay(TimeSpan.FromSeconds(Math.Max(0, 6 - node.Age.Elapsed.TotalSeconds)));
+        using var udp = new UdpClient();
+        var hello = Encoding.ASCII.GetBytes("""{"command":"hello","peer_id":"late"}""");
+        udp.Send(hello, hello.Length, "127.0.0.1", 9876);
+
+        // The node answers its own re-broadcast, so its history is pulled from its own TCP server.
+        var output = "";
+        for (var i = 0; i < 50 && !output.Contains("TEST END TCP Hello"); i++, await Task.Delay(100))
+        {
+            lock (Console.Out) output = node.Output.ToString();
+        }
+
+        Assert.Contains("""Received Tcp: Line 116 {"command":"hello","peer_id":"jdoe-peer1"}""", output);
+        Assert.Contains("TEST END TCP Hello", output);
+        Assert.DoesNotContain("ERROR TCP Hello", output);
+    }
+
+    [Fact]
+    public async Task SwaggerDocumentsBothEndpoints()
+    {
+        var doc = await node.Client.GetStringAsync("/swagger/v1/swagger.json");
+
+        Assert.Contains("\"/messages\"", doc);
+        Assert.Contains("\"/sendMessage\"", doc);
     }
 
     [Fact]

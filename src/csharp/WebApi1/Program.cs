@@ -54,12 +54,7 @@ class Program
             .WithOpenApi();
         
 
-        Host.CreateDefaultBuilder(args)
-            .ConfigureWebHostDefaults(webBuilder =>
-            {
-                webBuilder
-                    .UseUrls("http://*:80");
-            });
+        app.Urls.Add("http://*:80");
         
         app.Run();
     }
