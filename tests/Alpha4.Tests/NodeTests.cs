@@ -31,6 +31,8 @@ public class NodeFixture : IDisposable
 
 public class NodeTests(NodeFixture node) : IClassFixture<NodeFixture>
 {
+    private static readonly byte[] Hello = Encoding.ASCII.GetBytes("""{"command":"hello","peer_id":"tester"}""");
+
     [Fact]
     public async Task MessagesListsTheStore()
     {
@@ -48,8 +50,7 @@ public class NodeTests(NodeFixture node) : IClassFixture<NodeFixture>
     {
         using var udp = new UdpClient();
         udp.Client.ReceiveTimeout = 5000;
-        var hello = Encoding.ASCII.GetBytes("""{"command":"hello","peer_id":"tester"}""");
-        udp.Send(hello, hello.Length, "127.0.0.1", 9876);
+        udp.Send(Hello, Hello.Length, "127.0.0.1", 9876);
 
         var from = new IPEndPoint(IPAddress.Any, 0);
         Assert.Equal("""{"status":"ok","peer_id":"jdoe-peer1"}""", Encoding.ASCII.GetString(udp.Receive(ref from)));
@@ -82,8 +83,7 @@ public class NodeTests(NodeFixture node) : IClassFixture<NodeFixture>
         tcp.ReceiveTimeout = 5000;
         await tcp.ConnectAsync("127.0.0.1", 9876);
         var stream = tcp.GetStream();
-        var hello = Encoding.ASCII.GetBytes("""{"command":"hello","peer_id":"tester"}""");
-        await stream.WriteAsync(hello);
+        await stream.WriteAsync(Hello);
 
         var answer = JObject.Parse(await new StreamReader(stream).ReadToEndAsync());
         Assert.Equal("over tcp", (string?)answer["messages"]?["served"]?["message"]);
@@ -94,8 +94,7 @@ public class NodeTests(NodeFixture node) : IClassFixture<NodeFixture>
     {
         await Task.Delay(TimeSpan.FromSeconds(Math.Max(0, 6 - node.Age.Elapsed.TotalSeconds)));
         using var udp = new UdpClient();
-        var hello = Encoding.ASCII.GetBytes("""{"command":"hello","peer_id":"late"}""");
-        udp.Send(hello, hello.Length, "127.0.0.1", 9876);
+        udp.Send(Hello, Hello.Length, "127.0.0.1", 9876);
 
         // The node answers its own re-broadcast, so its history is pulled from its own TCP server.
         var output = "";
