@@ -34,10 +34,13 @@ public static class LocalMessages
 
             System.Console.WriteLine($"PARSER ------ Number of messages: {alpha4object.Messages.Count}");
 
-            _messages.Messages = _messages.Messages
-                .Concat(alpha4object.Messages)
-                .GroupBy(kvp => kvp.Key)
-                .ToDictionary(group => group.Key, group => group.First().Value);
+            lock (_lock)
+            {
+                _messages.Messages = _messages.Messages
+                    .Concat(alpha4object.Messages)
+                    .GroupBy(kvp => kvp.Key)
+                    .ToDictionary(group => group.Key, group => group.First().Value);
+            }
             
             return alpha4object;
         }

@@ -112,7 +112,7 @@ public class TcpudpChat
                         var consumerThreads = new Thread[numConsumers];
                         for (int i = 0; i < numConsumers; i++)
                         {
-                            consumerThreads[i] = new Thread(() => waitForBroadcastResponses());
+                            consumerThreads[i] = new Thread(() => waitForBroadcastResponses(cts.Token));
                             consumerThreads[i].Start();
                         }
 
@@ -131,11 +131,13 @@ public class TcpudpChat
         }
     }
 
-    private async Task waitForBroadcastResponses()
+    private async Task waitForBroadcastResponses(CancellationToken token)
     {
         var _remoteIpEndPoint = new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876);
 
-        var response = udpBroadcast.Receive(ref _remoteIpEndPoint);
+        var received = await udpBroadcast.ReceiveAsync(token);
+        var response = received.Buffer;
+        _remoteIpEndPoint = received.RemoteEndPoint;
 
         Console.WriteLine($"Received on Status from {_remoteIpEndPoint} : " +
                           $"{Encoding.ASCII.GetString(response, 0, response.Length)} Line 74");
@@ -178,7 +180,7 @@ public class TcpudpChat
             {
                 var messageResponse = LocalMessages.Serialize();
                 
-                byte[] bytes = Encoding.ASCII.GetBytes(messageResponse);
+                byte[] bytes = Encoding.UTF8.GetBytes(messageResponse);
                 Console.WriteLine("**********TCP data sent status ok**********");
                 await stream.WriteAsync(bytes, 0, bytes.Length);
             }
@@ -198,7 +200,7 @@ public class TcpudpChat
         sendRemoteIpEndPoint.Port = 9876;
 
         Console.WriteLine("Sending TCP Hello...");
-        TcpClient client = new TcpClient();
+        using TcpClient client = new TcpClient();
         try
         {
             client.Connect(sendRemoteIpEndPoint);
@@ -209,10 +211,10 @@ public class TcpudpChat
                 Console.WriteLine("#############TCP Hello Sent###########");
                 await stream.WriteAsync(bytes, 0, bytes.Length);
 
-                byte[] buffer = new byte[1024];
-                int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
+                var received = new MemoryStream();
+                await stream.CopyToAsync(received);
                 
-                var responseData = Encoding.ASCII.GetString(buffer, 0, bytesRead);
+                var responseData = Encoding.UTF8.GetString(received.ToArray());
                 Console.WriteLine(responseData);
                 LocalMessages.Parse(responseData);
             }
@@ -240,11 +242,19 @@ public class TcpudpChat
 
         Console.WriteLine("**********TCP data message privin zprava jdoe**********");
 
-        foreach (IPEndPoint ip in _ipEndPoints)
+        foreach (IPEndPoint ip in _ipEndPoints.ToList())
         {
-            var _client = new TcpClient();
+            using var _client = new TcpClient();
 
-            _client.Connect(ip.Address, 9876);
+            try
+            {
+                _client.Connect(ip.Address, 9876);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e);
+                continue;
+            }
             using (NetworkStream stream = _client.GetStream())
             {
                 try

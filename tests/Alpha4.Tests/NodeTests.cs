@@ -77,7 +77,7 @@ public class NodeTests(NodeFixture node) : IClassFixture<NodeFixture>
     [Fact]
     public async Task TcpHelloIsAnsweredWithTheHistory()
     {
-        LocalMessages.Parse("""{"status":"ok","messages":{"served":{"message":"over tcp","peer_id":"peer3"}}}""");
+        LocalMessages.Parse("""{"status":"ok","messages":{"served":{"message":"přes tcp","peer_id":"peer3"}}}""");
 
         using var tcp = new TcpClient();
         tcp.ReceiveTimeout = 5000;
@@ -86,13 +86,15 @@ public class NodeTests(NodeFixture node) : IClassFixture<NodeFixture>
         await stream.WriteAsync(Hello);
 
         var answer = JObject.Parse(await new StreamReader(stream).ReadToEndAsync());
-        Assert.Equal("over tcp", (string?)answer["messages"]?["served"]?["message"]);
+        Assert.Equal("přes tcp", (string?)answer["messages"]?["served"]?["message"]);
     }
 
     [Fact]
     public async Task LateHelloPullsHistoryOverTcp()
     {
         await Task.Delay(TimeSpan.FromSeconds(Math.Max(0, 6 - node.Age.Elapsed.TotalSeconds)));
+        LocalMessages.Value.Messages["long"] = new Messages.Message { message = new string('L', 1100), peer_id = "peer4" };
+        var threads = System.Diagnostics.Process.GetCurrentProcess().Threads.Count;
         using var udp = new UdpClient();
         udp.Send(Hello, Hello.Length, "127.0.0.1", 9876);
 
@@ -106,6 +108,8 @@ public class NodeTests(NodeFixture node) : IClassFixture<NodeFixture>
         Assert.Contains("""Received Tcp: Line 116 {"command":"hello","peer_id":"jdoe-peer1"}""", output);
         Assert.Contains("TEST END TCP Hello", output);
         Assert.DoesNotContain("ERROR TCP Hello", output);
+        Assert.Contains($"PARSER ------ Number of messages: {LocalMessages.Value.Messages.Count}", output[output.LastIndexOf("TCP Hello Sent")..]);
+        Assert.True(System.Diagnostics.Process.GetCurrentProcess().Threads.Count < threads + 4, "the round's receivers are left waiting");
     }
 
     [Fact]
@@ -127,6 +131,9 @@ public class NodeTests(NodeFixture node) : IClassFixture<NodeFixture>
 
         Assert.NotNull(LocalMessages.Parse("""{"status":"ok","messages":{"p3":{"message":"cut","peer_id":"c"}"""));
         Assert.Equal("cut", LocalMessages.Value.Messages["p3"].message);
+
+        Parallel.For(0, 200, i => LocalMessages.Parse($$$$"""{"status":"ok","messages":{"at once {{{{i}}}}":{"message":"m","peer_id":"d"}}}"""));
+        Assert.Equal(200, LocalMessages.Value.Messages.Keys.Count(id => id.StartsWith("at once")));
 
         var before = LocalMessages.Serialize();
         Assert.Null(LocalMessages.Parse("not json"));
