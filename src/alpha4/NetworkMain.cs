@@ -149,13 +149,13 @@ public class TcpudpChat
     //Starting tcp server in thread for hello
     public async Task StartServer()
     {
-        var TcpListener = new TcpListener(IPAddress.Any, 9876);
-            TcpListener.Start();
+        var tcpListener = new TcpListener(IPAddress.Any, 9876);
+            tcpListener.Start();
             Console.WriteLine(" TCP Server is running... Line 96");
             while (true)
             {
                 // Accept a client connection
-                TcpClient client = TcpListener.AcceptTcpClient();
+                TcpClient client = tcpListener.AcceptTcpClient();
                 Console.WriteLine("----------------------- TCP Client connected...  TCP Server is running... Line 102 ");
 
                 // Handle the client connection asynchronously
@@ -172,8 +172,8 @@ public class TcpudpChat
             int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
             
             Console.WriteLine("Waiting for TCP data... Line 113 ");
-            var responseData = Encoding.ASCII.GetString(buffer, 0, bytesRead);
-            Console.WriteLine("Received Tcp: Line 116 " + responseData);
+            var requestData = Encoding.ASCII.GetString(buffer, 0, bytesRead);
+            Console.WriteLine("Received Tcp: Line 116 " + requestData);
 
             //response to incoming tcp
             try
@@ -234,7 +234,7 @@ public class TcpudpChat
         Console.WriteLine("SendTcp");
 
         long timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        byte[] response = Encoding.ASCII.GetBytes( "{\n" +
+        byte[] request = Encoding.ASCII.GetBytes( "{\n" +
                                                    "  \"command\": \"new_message\",\n" +
                                                    $"  \"message_id\": \"{timestamp}\",\n" +
                                                    $"  \"message\": {JsonConvert.ToString(message)}\n" +
@@ -259,7 +259,7 @@ public class TcpudpChat
             {
                 try
                 {
-                    await stream.WriteAsync(response, 0, response.Length);
+                    await stream.WriteAsync(request, 0, request.Length);
                 }
                 catch (Exception e)
                 {
