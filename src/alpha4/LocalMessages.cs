@@ -1,4 +1,3 @@
-using Alpha4;
 using Newtonsoft.Json;
 
 namespace Alpha4;
@@ -56,7 +55,7 @@ public static class LocalMessages
         }
     }
 
-    ///   /*Encodes alpha4Object into json string. Null if error or is not working correctly.*/
+    /*Encodes alpha4Object into json string. Null if error or is not working correctly.*/
     public static string Serialize()
     {
         try

@@ -1,7 +1,6 @@
 using System.Text;
 using System.Net;
 using System.Net.Sockets;
-using Alpha4;
 using Newtonsoft.Json;
 
 namespace Alpha4;
@@ -70,8 +69,6 @@ public class TcpudpChat
             stopwatch.Start();
 
 
-            var responses = new List<string>();
-
             //Listen for incoming messages on port 9876
             while (true)
             {
@@ -133,11 +130,9 @@ public class TcpudpChat
 
     private async Task waitForBroadcastResponses(CancellationToken token)
     {
-        var _remoteIpEndPoint = new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876);
-
         var received = await udpBroadcast.ReceiveAsync(token);
         var response = received.Buffer;
-        _remoteIpEndPoint = received.RemoteEndPoint;
+        var _remoteIpEndPoint = received.RemoteEndPoint;
 
         Console.WriteLine($"Received on Status from {_remoteIpEndPoint} : " +
                           $"{Encoding.ASCII.GetString(response, 0, response.Length)} Line 74");
